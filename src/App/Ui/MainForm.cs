@@ -1204,11 +1204,11 @@ namespace PvsRamHealthCheck.App.Ui
                     StoreReads = Texts.StoreReadsCell(r),
                     StoreReadsRate = Texts.StoreReadsRateCell(r),
                     // Not applicable when the host was not measured or none of its stores was.
-                    StoreNa = r.Status != ServerStatus.Measured
+                    StoreNa = r.Status != ResultStatus.Completed
                         || !r.Stores.Any(s => s.State == StoreMeasureState.Measured),
                     NetworkSent = Texts.NetworkSentCell(r),
                     NetworkSentRate = Texts.NetworkSentRateCell(r),
-                    NetworkNa = r.Status != ServerStatus.Measured || r.NetworkSentBytesInWindow == null,
+                    NetworkNa = r.Status != ResultStatus.Completed || r.NetworkSentBytesInWindow == null,
                     // What the physical memory holds compared with its whole Citrix need,
                     // and against what is still needed for the vDisks in use.
                     TotalBytes = r.TotalPhysicalMemory,
@@ -1219,7 +1219,7 @@ namespace PvsRamHealthCheck.App.Ui
                     Split = r.MemorySplitOf(),
                 };
                 var stores = r.Stores.Where(s => s.State == StoreMeasureState.Measured).ToList();
-                if (r.Status == ServerStatus.Measured && stores.Count > 0)
+                if (r.Status == ResultStatus.Completed && stores.Count > 0)
                 {
                     // Sparkline from the store that is read hardest.
                     var busiest = stores.OrderByDescending(s => s.MeanReadBytesPerSec ?? 0).First();

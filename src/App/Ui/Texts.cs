@@ -158,7 +158,7 @@ namespace PvsRamHealthCheck.App.Ui
         /// </summary>
         public static string StoreReadsCell(ServerResult r)
         {
-            if (r.Status != ResultStatus.Measured) return "-";
+            if (r.Status != ResultStatus.Completed) return "-";
             // This uses the same store the assessment decides on, so the cell agrees with the
             // verdict beside it.
             var store = WorstStore(r);
@@ -171,7 +171,7 @@ namespace PvsRamHealthCheck.App.Ui
         /// <summary>The rate after a dash, where there is a gigabyte figure to say it of.</summary>
         public static string StoreReadsRateCell(ServerResult r)
         {
-            if (r.Status != ResultStatus.Measured) return "";
+            if (r.Status != ResultStatus.Completed) return "";
             var store = WorstStore(r);
             // The rate column stays empty when the main cell already shows the rate, so the rate
             // is never shown twice.
@@ -184,7 +184,7 @@ namespace PvsRamHealthCheck.App.Ui
         /// </summary>
         public static string NetworkSentCell(ServerResult r)
         {
-            if (r.Status != ResultStatus.Measured) return "-";
+            if (r.Status != ResultStatus.Completed) return "-";
             return r.NetworkSentBytesInWindow.HasValue
                 ? GbFine((ulong)r.NetworkSentBytesInWindow.Value)
                 : L.Get("NA");
@@ -193,7 +193,7 @@ namespace PvsRamHealthCheck.App.Ui
         /// <summary>The rate after a dash, as the stores read column states it.</summary>
         public static string NetworkSentRateCell(ServerResult r)
         {
-            return r.Status == ResultStatus.Measured && r.MeanNetworkSentBytesPerSec.HasValue
+            return r.Status == ResultStatus.Completed && r.MeanNetworkSentBytesPerSec.HasValue
                 ? MbPerSec(r.MeanNetworkSentBytesPerSec.Value)
                 : "";
         }

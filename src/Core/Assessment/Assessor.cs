@@ -61,7 +61,7 @@ namespace PvsRamHealthCheck.Core.Assessment
             }
 
             // Collection failed: there is nothing to judge.
-            if (r.Status != ServerStatus.Ok || r.MeanAvailableBytes == null || r.TotalPhysicalMemory == 0)
+            if (r.Status != ResultStatus.Completed || r.MeanAvailableBytes == null || r.TotalPhysicalMemory == 0)
             {
                 // Returning here skips RamVerdictRule and Recommend. RamVerdict therefore stays
                 // NoStatement and the store verdicts stay Unassessed.

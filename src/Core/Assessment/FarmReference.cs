@@ -41,7 +41,7 @@ namespace PvsRamHealthCheck.Core.Assessment
             {
                 // Only other servers with a successful, final measurement can serve as a
                 // reference.
-                if (other == needy || other.Status != ServerStatus.Ok || other.Provisional) continue;
+                if (other == needy || other.Status != ResultStatus.Completed || other.Provisional) continue;
                 if (other.CoverageVerdict != Verdict.Green || other.TotalPhysicalMemory <= needy.TotalPhysicalMemory) continue;
                 int theirs = DeviceCount(other.ComputerName, farm);
                 if (theirs < mine) continue;

@@ -22,10 +22,10 @@ namespace PvsRamHealthCheck.Core.Assessment
                     if (!r.Provisional) return RamVerdict.Quiet;
                     // A provisional green only counts when the store evidence is one-sided.
                     return EvidenceOneSided(r) ? RamVerdict.Quiet : RamVerdict.NoStatement;
-                // Red and Amber both mean the stores were read from, so both count as too little
+                // Red and Yellow both mean the stores were read from, so both count as too little
                 // memory.
                 case Verdict.Red: return RamVerdict.TooLittle;
-                case Verdict.Amber: return RamVerdict.TooLittle;
+                case Verdict.Yellow: return RamVerdict.TooLittle;
                 // Any other coverage verdict leads to no statement.
                 default: return RamVerdict.NoStatement;
             }

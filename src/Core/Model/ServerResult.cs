@@ -94,7 +94,7 @@ namespace PvsRamHealthCheck.Core.Model
         /// A completed window with enough samples, long enough, and without an overly long mean interval.
         /// </summary>
         public bool OnVerdictGrid =>
-            Status == ResultStatus.Ok
+            Status == ResultStatus.Completed
             && Samples.Count >= MeasurementOptions.StandardSampleCount
             && WindowSeconds >= 840.0
             && WindowSeconds / Samples.Count <= 66.0;
