@@ -480,7 +480,7 @@ namespace PvsRamHealthCheck.App.Ui
             // the next redraw.
             var entry = _servers[e.Index];
             // The number in brackets is the count of store paths, for example "pvs01   (2)".
-            var text = entry.Name + (entry.Stores.Count > 0 ? "   (" + entry.Stores.Count + ")" : "");
+            var text = entry + (entry.Stores.Count > 0 ? "   (" + entry.Stores.Count + ")" : "");
             TextRenderer.DrawText(e.Graphics, text, Theme.Ui,
                 new Rectangle(e.Bounds.X + 22, e.Bounds.Y, e.Bounds.Width - 24, e.Bounds.Height),
                 _list.Enabled ? Theme.Ink : Theme.Ink3,
