@@ -115,9 +115,15 @@ namespace PvsRamHealthCheck.App
             // Refreshing first makes pending paints part of the bitmap; the capture covers the
             // whole window including its frame.
             form.Refresh();
+            Application.DoEvents();
             using (var bmp = new Bitmap(form.Width, form.Height))
             {
-                form.DrawToBitmap(bmp, new Rectangle(0, 0, form.Width, form.Height));
+                // Under Mono, DrawToBitmap paints only the form itself and none of its child
+                // controls, so the window is copied from the screen there instead.
+                if (Type.GetType("Mono.Runtime") != null)
+                    using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(form.Location, Point.Empty, form.Size);
+                else
+                    form.DrawToBitmap(bmp, new Rectangle(0, 0, form.Width, form.Height));
                 bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
             }
         }
