@@ -6,7 +6,6 @@ namespace Microsoft.Management.Infrastructure
 {
     public enum NativeErrorCode
     {
-        Ok = 0,
         Failed = 1,
         AccessDenied = 2,
         InvalidClass = 5,

@@ -53,10 +53,7 @@ namespace PvsRamHealthCheck.Core.Report
         {
             if (Type != Kind.Number) return null;
             ulong exact;
-            if (ulong.TryParse((string)_value, NumberStyles.None, CultureInfo.InvariantCulture, out exact)) return exact;
-            double d = AsDouble().Value;
-            if (d != Math.Floor(d) || d < 0 || d >= 18446744073709551616.0) return null;
-            return (ulong)d;
+            return ulong.TryParse((string)_value, NumberStyles.None, CultureInfo.InvariantCulture, out exact) ? exact : (ulong?)null;
         }
 
         public DateTimeOffset? AsDate()
