@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using PvsRamHealthCheck.App;
+using PvsRamHealthCheck.App.Localization;
 using PvsRamHealthCheck.App.Ui;
+using PvsRamHealthCheck.Core.Measurement;
+using PvsRamHealthCheck.Core.Model;
+using PvsRamHealthCheck.Core.Report;
 using Xunit;
 
 namespace PvsRamHealthCheck.Tests
@@ -13,6 +17,29 @@ namespace PvsRamHealthCheck.Tests
         {
             using (var form = new MainForm(true))
                 Assert.Equal(new[] { "pvs01.lab.local", "pvs02.lab.local", "pvs03.lab.local", "pvs04.lab.local" }, form.ServerSpecs);
+        }
+
+        [Fact]
+        public void SavedRunOpensAsPreviewAndReports()
+        {
+            L.Init("en");
+            var run = new MeasurementRun { Options = new MeasurementOptions() };
+            run.Results.Add(DemoData.ChartResult());
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, ResultJson.Serialize(run, "1.0"));
+            try
+            {
+                using (var form = new MainForm(false))
+                {
+                    Assert.True(form.LoadPreview(file));
+                    Assert.Equal(new[] { "pvs01.lab.local=D:\\Store" }, form.ServerSpecs);
+                }
+            }
+            finally { File.Delete(file); }
+
+            string report = Texts.Report(run);
+            Assert.StartsWith(L.Get("Report_Title"), report);
+            Assert.Contains("pvs01.lab.local  [" + Texts.Verdict(run.Results[0].Verdict) + "]", report);
         }
 
         [Fact]
