@@ -61,6 +61,7 @@ namespace PvsRamHealthCheck.App.Ui
         }
 
         private FarmInfo _farmInfo;
+        private bool _farmAvailable;
         private MeasurementRun _run;
 
         private readonly List<ServerEntry> _servers = new List<ServerEntry>();
@@ -168,8 +169,8 @@ namespace PvsRamHealthCheck.App.Ui
                     _servers.Add(entry);
             }
             RefreshList();
-            // In demo mode the demo table stays in place.
-            if (!_demo) ShowIdle();
+            // The demo table and a shown result stay in place.
+            if (!_demo && _run == null) ShowIdle();
         }
 
         public void AutoStart() => StartMeasurement();
@@ -385,7 +386,7 @@ namespace PvsRamHealthCheck.App.Ui
                 if (await PvsFarmSource.IsAvailableAsync())
                 {
                     if (IsDisposed) return;
-                    _farm.Enabled = _miFarm.Enabled = true;
+                    _farm.Enabled = _miFarm.Enabled = _farmAvailable = true;
                     new ToolTip().SetToolTip(_farm, L.Get("Rail_LoadFarmHint"));
                 }
             };
@@ -1107,9 +1108,9 @@ namespace PvsRamHealthCheck.App.Ui
             _miOpen.Enabled = !running;
             foreach (var c in new Control[] { _add, _remove, _duration, _interval, _list })
                 c.Enabled = !running;
-            // During a run the farm controls are off. Afterwards they follow the menu item's
-            // state.
-            _farm.Enabled = _miFarm.Enabled = !running && _miFarm.Enabled;
+            // During a run the farm controls are off. Afterwards they follow the farm's
+            // availability, which the Shown handler found.
+            _farm.Enabled = _miFarm.Enabled = !running && _farmAvailable;
             _saveJson.Enabled = _copyReport.Enabled = _miSave.Enabled = _miCopy.Enabled = !running && _run != null;
             _headerStatus.Text = L.Get(running ? "Header_Measuring" : "Header_Ready");
             _list.Invalidate();
