@@ -47,5 +47,26 @@ namespace PvsRamHealthCheck.Tests
 
             Assert.Equal(RamVerdict.TooLittle, RamVerdictRule.Evaluate(r));
         }
+
+        [Fact]
+        public void FallingReadsAboveTheWarmUpTurnoverStillMeanTooLittleRam()
+        {
+            const double Gb = 1024 * Mb;
+            var r = new ServerResult { ComputerName = "pvs01", TotalPhysicalMemory = (ulong)(64 * Gb),
+                MeanAvailableBytes = (ulong)(40 * Gb), MeanStandbyNormalBytes = (ulong)(40 * Gb), MeanCacheBytes = (ulong)(10 * Gb) };
+            r.Stores.Add(new StoreResult { Spec = new StoreSpec(@"D:\Store"), State = StoreMeasureState.Measured, MeanReadBytesPerSec = 2.6 * Mb });
+            // Reads fall from 4 to 1.2 MB/s over 15 minutes: about 2.3 GB against a 50 GB cache, a turnover near 5 %.
+            for (int i = 0; i < 60; i++)
+            {
+                var x = new Sample { IntervalSeconds = 15 };
+                x.Stores[@"D:\Store"] = new StoreSample { ReadBytesPerSec = (4 - i * 2.8 / 59) * Mb };
+                r.Samples.Add(x);
+            }
+
+            new Assessor().Assess(r);
+
+            Assert.DoesNotContain(r.Notes, n => n.Code == NoteCode.StoreReadsWarmingUp);
+            Assert.Equal((Verdict.Yellow, RamVerdict.TooLittle), (r.Verdict, r.RamVerdict));
+        }
     }
 }

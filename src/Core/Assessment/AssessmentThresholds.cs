@@ -35,7 +35,7 @@ namespace PvsRamHealthCheck.Core.Assessment {
         /// Page-input rate below which variation is treated as noise.
         public double PagesInputNoiseFloorPerSec { get; set; } = 100.0;
         /// Workbook "between 0.1% and 50% of device memory normally" for the turnover rate.
-        public double CacheTurnoverWarmup { get; set; } = 0.10;
+        public double CacheTurnoverWarmup { get; set; } = 0.001;
         public double CacheTurnoverHigh   { get; set; } = 0.50;
         /// Cache holds almost nothing while much of memory sits free.
         public double MostlyCacheBelowFreeShare { get; set; } = 0.15;
