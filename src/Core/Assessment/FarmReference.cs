@@ -93,7 +93,8 @@ namespace PvsRamHealthCheck.Core.Assessment
             string shortName = computerName.Split('.')[0];
             var m = farm.Servers.FirstOrDefault(x =>
                 string.Equals(x.Name, computerName, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(x.Name, shortName, StringComparison.OrdinalIgnoreCase));
+                || string.Equals(x.Name, shortName, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(x.BestName, computerName, StringComparison.OrdinalIgnoreCase));
             // An unknown server yields an empty list, never null.
             if (m == null) return new KeyValuePair<string, int>[0];
             // Devices without a disk name are skipped. Each group keeps the spelling of the first

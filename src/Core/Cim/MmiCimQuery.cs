@@ -165,6 +165,8 @@ namespace PvsRamHealthCheck.Core.Cim {
                 // Access denied is raised as a connection failure so it is not mistaken for a
                 // missing class.
                 if (Classify(ex) == FailureCode.AccessDenied) throw new CimConnectException(FailureCode.AccessDenied, ex.Message, ex);
+                // Any other error than a missing class (a timeout, a dropped host) propagates.
+                if (ex.NativeErrorCode != MMI.NativeErrorCode.NotFound && ex.NativeErrorCode != MMI.NativeErrorCode.InvalidClass) throw;
                 return false;                                    // WBEM_E_NOT_FOUND — treat as absent
             }
         }

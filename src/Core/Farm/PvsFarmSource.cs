@@ -384,10 +384,11 @@ $swFarm.Stop()
             using (var p = Process.Start(psi))
             {
                 // UTF-8 without a BOM, so no stray bytes precede the first command. Disposing the
-                // writer closes stdin, which lets PowerShell run to the end of input.
+                // writer closes stdin, which lets PowerShell run to the end of input. PowerShell is
+                // told to write UTF-8 too, as its output is read back as UTF-8.
                 using (var w = new StreamWriter(p.StandardInput.BaseStream, new UTF8Encoding(false)))
                 {
-                    w.Write("\n");
+                    w.Write("\n[Console]::OutputEncoding = [System.Text.Encoding]::UTF8\n");
                     w.Write(script);
                     w.Write("\nexit $LASTEXITCODE\n");
                 }

@@ -82,7 +82,7 @@ namespace PvsRamHealthCheck.Core.Measurement
             };
             Report(progress, r, ProgressStage.Connecting);
 
-            ICimQuery cim;
+            ICimQuery cim = null;
             try
             {
                 cim = await Task.Run(() => _connect(target.ComputerName, options.ConnectTimeout), ct).ConfigureAwait(false);
@@ -91,7 +91,8 @@ namespace PvsRamHealthCheck.Core.Measurement
                 ct.ThrowIfCancellationRequested();
             }
             catch (CimConnectException e) { return Fail(r, e.Code, e.Message, progress); }
-            catch (OperationCanceledException) { return Cancel(r, progress); }
+            // A session that opened before the cancellation was seen is released here.
+            catch (OperationCanceledException) { cim?.Dispose(); return Cancel(r, progress); }
             catch (Exception e) { return Fail(r, FailureCode.Unreachable, e.Message, progress); }
 
             // Disposes the session on every return path inside, including Fail and Cancel.

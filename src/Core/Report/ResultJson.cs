@@ -60,9 +60,8 @@ namespace PvsRamHealthCheck.Core.Report
             w.Name("plannedSamples").Value(run.Options.SampleCount);
             w.EndObject();
 
-            // The farm section is written only when there is at least one farm server. A farm that
-            // has stores but no servers is left out of the file entirely.
-            if (farm != null && farm.Servers.Count > 0)
+            // The farm section is written only when there is at least one farm server or store.
+            if (farm != null && (farm.Servers.Count > 0 || farm.Stores.Count > 0))
             {
                 w.Name("farm").BeginObject();
                 // Empty strings are written as null. The reader turns a null farm name back into
@@ -379,8 +378,8 @@ namespace PvsRamHealthCheck.Core.Report
         /// </summary>
         private static FarmInfo ReadFarm(JsonValue f)
         {
-            // Serialize leaves out the farm section when there are no farm servers. This is the
-            // case where that section is missing.
+            // Serialize leaves out the farm section when there are neither farm servers nor
+            // stores. This is the case where that section is missing.
             if (f.IsNull) return null;
 
             var farm = new FarmInfo
