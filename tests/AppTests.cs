@@ -31,7 +31,10 @@ namespace PvsRamHealthCheck.Tests
             {
                 using (var form = new MainForm(false))
                 {
+                    bool finished = false;
+                    form.RunFinished += delegate { finished = true; };
                     Assert.True(form.LoadPreview(file));
+                    Assert.False(finished);
                     Assert.Equal(new[] { "pvs01.lab.local=D:\\Store" }, form.ServerSpecs);
                 }
             }

@@ -376,7 +376,8 @@ namespace PvsRamHealthCheck.App.Ui
             _remove.Text = L.Get("Rail_Remove");
             _farm.Text = L.Get("Rail_LoadFarm");
             _farm.Enabled = false; // offered once the farm responds
-            new ToolTip().SetToolTip(_farm, L.Get("Rail_LoadFarmUnavailable"));
+            var farmTip = new ToolTip();
+            farmTip.SetToolTip(_farm, L.Get("Rail_LoadFarmUnavailable"));
             _add.Click += (_, _) => AddServer();
             _remove.Click += (_, _) => RemoveSelected();
             _farm.Click += (_, _) => LoadFarm();
@@ -387,7 +388,7 @@ namespace PvsRamHealthCheck.App.Ui
                 {
                     if (IsDisposed) return;
                     _farm.Enabled = _miFarm.Enabled = _farmAvailable = true;
-                    new ToolTip().SetToolTip(_farm, L.Get("Rail_LoadFarmHint"));
+                    farmTip.SetToolTip(_farm, L.Get("Rail_LoadFarmHint"));
                 }
             };
             table.Controls.Add(_add, 0, 0);
@@ -825,7 +826,7 @@ namespace PvsRamHealthCheck.App.Ui
         /// </summary>
         public bool LoadPreview(string path)
         {
-            if (!LoadFile(path)) return false;
+            if (!LoadFile(path, false, false)) return false;
             _inventory = _run.Results.Where(r => r.TotalPhysicalMemory != 0)
                 .Select(r => new ServerMemory { ComputerName = r.ComputerName, TotalPhysicalMemory = r.TotalPhysicalMemory })
                 .ToList();
@@ -1331,7 +1332,7 @@ namespace PvsRamHealthCheck.App.Ui
             }
             RefreshList();
             // With show false, the run and list are taken over but nothing is rendered.
-            // LoadPreview relies on this path through the public overload.
+            // LoadPreview relies on this path.
             if (!show) return true;
             RenderResult();
             _status.Text = L.Get("Msg_Loaded", _loaded.FileName, loaded.Run.Results.Count);
