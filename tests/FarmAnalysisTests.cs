@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PvsRamHealthCheck.Tests
 {
-    // C1, C2, C4, C7: the farm analysis calls on farms built here.
+    // The farm analysis calls on farms built here.
     public class FarmAnalysisTests
     {
         internal static FarmServer Server(string name, string site = "A", int? deviceCount = null, int lastPort = 6909,

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace PvsRamHealthCheck.Tests
 {
-    // C3, C5, C6, C8: the calls on measured runs.
+    // The analysis calls on measured runs.
     public class RunAnalysisTests
     {
         private const ulong Gb = 1UL << 30;
