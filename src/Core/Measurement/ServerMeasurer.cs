@@ -9,8 +9,8 @@ using PvsRamHealthCheck.Core.Model;
 namespace PvsRamHealthCheck.Core.Measurement
 {
     /// <summary>
-    /// One server's run (ARCH §3): connect, resolve stores (once — ADR-002), take the
-    /// N samples at the interval (ADR-005), return the ServerResult. No retry (ADR-006);
+    /// One server's run: connect, resolve stores (once), take the
+    /// N samples at the interval, return the ServerResult. No retry;
     /// a single box failure is a failed result, the run is not aborted. All WMI, all
     /// polling, no targets against more than one box.
     /// </summary>
@@ -21,7 +21,7 @@ namespace PvsRamHealthCheck.Core.Measurement
         public const string SmbClientSharesClass = "Win32_PerfRawData_Counters_SMBClientShares";
         public const string NetworkInterfaceClass = "Win32_PerfRawData_Tcpip_NetworkInterface";
 
-        /// <summary>The Hyper-V Dynamic Memory integration service — a "memory manager" per ARCH §9.6.</summary>
+        /// <summary>The Hyper-V Dynamic Memory integration service — a "memory manager".</summary>
         public const string HyperVDynamicMemoryClass = "Win32_PerfRawData_Counters_HyperVDynamicMemoryIntegrationService";
         public const string HyperVDynamicMemoryLabel = "Hyper-V Dynamic Memory (active)";
 
@@ -33,7 +33,7 @@ namespace PvsRamHealthCheck.Core.Measurement
             "Win32_PerfRawData_CitrixPVSStreamProcess_CitrixPVSStreamProcess",
         };
 
-        // Field-name variants across Citrix versions (ARCH §10.5).
+        // Field-name variants across Citrix versions.
         private static readonly string[] PvsReadOpsFields = { "PVSReadOperationsPers", "PVSReadOperationsPersec" };
         private static readonly string[] PvsSecPerReadFields = { "PVSSecsPerReadOperation", "PVSSecsReadOperation" };
         private static readonly string[] PvsSecPerReadBaseFields = { "PVSSecsPerReadOperation_Base", "PVSSecsReadOperation_Base" };
@@ -161,13 +161,13 @@ namespace PvsRamHealthCheck.Core.Measurement
             List<(string Name, string DisplayName)> services;
             try
             {
-                services = cim.Query("Win32_Service", "State='Running'")   // server-side WQL filter (ARCH §10.1)
+                services = cim.Query("Win32_Service", "State='Running'")   // server-side WQL filter
                     .Select(x => (x.GetString("Name"), x.GetString("DisplayName"))).ToList();
             }
             catch (CimConnectException) { throw; }
             catch (Exception)
             {
-                // The service list is context, never worth failing the measurement for (ADR-008).
+                // The service list is context, never worth failing the measurement for.
                 r.PvsStreamServiceRunning = null;
                 // Returning here also skips role, memory-manager and Hyper-V detection, not just
                 // the stream-service flag.
@@ -198,17 +198,17 @@ namespace PvsRamHealthCheck.Core.Measurement
                 return SafeClassExists(cim, HyperVDynamicMemoryClass)
                     && cim.Query(HyperVDynamicMemoryClass).Count > 0;
             }
-            catch { return false; }   // hygiene input, never worth failing for (ADR-008)
+            catch { return false; }   // hygiene input, never worth failing for
         }
 
-        // ---------------------------------------------------------------- store resolution (ADR-002)
+        // ---------------------------------------------------------------- store resolution
 
         private static StorePlan ResolveStores(ICimQuery cim, ServerTarget target, ServerResult r)
         {
             var plan = new StorePlan();
 
-            // NIC (Service Inspection §9.9) — counters registered with the network, so a farm
-            // server has them without a measured store. ADR-008.
+            // NIC — counters registered with the network, so a farm
+            // server has them without a measured store.
             plan.NicClassAvailable = SafeClassExists(cim, NetworkInterfaceClass);
 
             // With no stores, the plan still carries the NIC flag, so memory and network are
@@ -293,7 +293,7 @@ namespace PvsRamHealthCheck.Core.Measurement
                         r.Notes.Add(new Note(NoteCode.StoreNotMeasurableNoSmbInstance, spec.Path));
                         continue;
                     }
-                    // Farm SMB stores are resolved after the settle pass (ADR-010): the share only
+                    // Farm SMB stores are resolved after the settle pass: the share only
                     // exists once a session is up, and the entry server's isn't even its destination.
                     sr.CounterInstance = StoreResolver.FindSmbInstance(smbInstances, spec.Path);
                     sr.State = StoreMeasureState.Pending;
@@ -309,7 +309,7 @@ namespace PvsRamHealthCheck.Core.Measurement
             catch { return false; }
         }
 
-        // ---------------------------------------------------------------- sampling (ADR-005)
+        // ---------------------------------------------------------------- sampling
 
         private static Snapshot TakeSnapshot(ICimQuery cim, StorePlan plan)
         {
@@ -343,7 +343,7 @@ namespace PvsRamHealthCheck.Core.Measurement
                     foreach (var row in cim.Query(NetworkInterfaceClass))
                         s.Nics[row.GetString("Name") ?? ""] = row;
                 }
-                catch { s.Nics.Clear(); }   // Optional: never fail a sample for it (ADR-008)
+                catch { s.Nics.Clear(); }   // Optional: never fail a sample for it
             }
             return s;
         }
@@ -377,7 +377,7 @@ namespace PvsRamHealthCheck.Core.Measurement
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (CimConnectException) { throw; }
-                catch (Exception)   // query failure: skip this interval; never retry the query (ADR-006)
+                catch (Exception)   // query failure: skip this interval; never retry the query
                 {
                     // Three failed snapshots in a row, or more than five skipped intervals across
                     // the run, abort the measurement as a query error. Because of the
@@ -405,7 +405,7 @@ namespace PvsRamHealthCheck.Core.Measurement
         }
 
         /// <summary>Required memory fields absent on this OS → whole-measurement failure; optional
-        /// ones absent → the standby breakdown is omitted (ARCH §8.4, Service Inspection §9.4).</summary>
+        /// ones absent → the standby breakdown is omitted.</summary>
         private static void CheckMemoryFields(CimRow mem, ServerResult r)
         {
             var missing = RequiredMemoryFields.Where(f => !mem.Has(f)).ToList();
@@ -463,7 +463,7 @@ namespace PvsRamHealthCheck.Core.Measurement
             return s;
         }
 
-        /// <summary>Sent bytes/s per adapter over the interval (Service Inspection §9.9).</summary>
+        /// <summary>Sent bytes/s per adapter over the interval.</summary>
         private static void AddNetworkSample(Sample s, Dictionary<string, CimRow> prev, Dictionary<string, CimRow> now)
         {
             foreach (var pair in now)
@@ -572,8 +572,8 @@ namespace PvsRamHealthCheck.Core.Measurement
             // reported as half-resolved.
             if (r.Status != ResultStatus.Completed)
             {
-                r.Verdict = Verdict.Incomplete;   // ARCH §9.1 / ADR-007
-                foreach (var st in r.Stores.Where(x => x.State == StoreMeasureState.Pending))   // never settled (ADR-010)
+                r.Verdict = Verdict.Incomplete;
+                foreach (var st in r.Stores.Where(x => x.State == StoreMeasureState.Pending))   // never settled
                 {
                     st.State = StoreMeasureState.NotMeasurable;
                     st.CounterInstance = null;
@@ -600,7 +600,7 @@ namespace PvsRamHealthCheck.Core.Measurement
                 var samples = r.Samples.Select(x => x.Stores.TryGetValue(st.Spec.Path, out var v) ? v : null)
                                        .Where(v => v != null).Select(v => v!).ToList();
 
-                // An SMB store settles here (ADR-010): with an instance seen in at least one
+                // An SMB store settles here: with an instance seen in at least one
                 // interval it counts as measured; otherwise farm stores are measured without
                 // per-store reads, and any other store is not measurable.
                 if (st.State == StoreMeasureState.Pending)
@@ -611,11 +611,11 @@ namespace PvsRamHealthCheck.Core.Measurement
                     {
                         if (st.Spec.FromFarm)
                         {
-                            st.State = StoreMeasureState.Measured;     // no per-store reads — not a shortcoming (ADR-010)
+                            st.State = StoreMeasureState.Measured;     // no per-store reads — not a shortcoming
                             st.CounterInstance = null;
                             // Also true when ActiveVDiskCount is null. Only a known count of zero
                             // or less suppresses the note.
-                            if (st.Spec.ActiveVDiskCount is not <= 0)    // not counted as zero → explain (§3.6)
+                            if (st.Spec.ActiveVDiskCount is not <= 0)    // not counted as zero → explain
                                 r.Notes.Add(new Note(NoteCode.StoreSmbNoSessionCountedZero, st.Spec.Path));
                         }
                         else
@@ -652,7 +652,7 @@ namespace PvsRamHealthCheck.Core.Measurement
 
         private static void AggregateNetwork(ServerResult r)
         {
-            // ADR-009: time integral over the window, on the interval that actually had data.
+            // Time integral over the window, on the interval that actually had data.
             var integral = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
             foreach (var s in r.Samples)
                 foreach (var pair in s.NetworkSentByAdapter)

@@ -42,7 +42,7 @@ namespace PvsRamHealthCheck.Core.Model
         /// </summary>
         public int PlannedSamples { get; set; }
 
-        // ---- measured aggregates (WindowAggregator) ----
+        // ---- measured aggregates (ServerMeasurer) ----
         public ulong? MeanAvailableBytes { get; set; }
         /// <summary>
         /// These means are nullable: null means the counter gave no value in the window, not zero.
@@ -70,7 +70,7 @@ namespace PvsRamHealthCheck.Core.Model
 
         public double? PagesInputVariation { get; set; }
 
-        // ---- verdict (VerdictEngine) ----
+        // ---- verdict (Assessor) ----
         public Verdict Verdict { get; set; }
         public Verdict ReserveVerdict { get; set; }
         public Verdict CoverageVerdict { get; set; }
