@@ -22,11 +22,11 @@ namespace PvsRamHealthCheck.Core.Farm {
             IReadOnlyDictionary<string,int> cpusByServer = null,
             IEnumerable<string> unreachableServers = null)
         {
-            var out_ = new List<StreamFinding>();
-            if (farm == null) return out_;
+            var findings = new List<StreamFinding>();
+            if (farm == null) return findings;
             // Servers with no connections carry no streams and are left out of every check below.
             var active = farm.Servers.Where(s => s.Connections > 0).ToList();
-            if (active.Count == 0) return out_;
+            if (active.Count == 0) return findings;
 
             // A server that does not answer contributes nothing — folding it in would dilute the
             // average and fan a verdict the farm does not actually have.
@@ -42,14 +42,14 @@ namespace PvsRamHealthCheck.Core.Farm {
                 // Zero means the core count is unknown, which skips this check for that server.
                 int cores = Lookup(cpusByServer, s);
                 if (cores > 0 && s.ThreadsPerPort < cores)
-                    out_.Add(new StreamFinding { Code = StreamFindingCode.ThreadsBelowCpus,
+                    findings.Add(new StreamFinding { Code = StreamFindingCode.ThreadsBelowCpus,
                         Args = new[] { s.Name, S(s.ThreadsPerPort), S(cores), S(s.Connections), S(s.StreamingPorts * cores) } });
             }
 
             foreach (var s in scope) {
                 var u = SlotUsage.Of(s, 0);
                 if (u.Devices > 0 && !u.WithinReference)
-                    out_.Add(new StreamFinding { Code = StreamFindingCode.SlotsOverReference,
+                    findings.Add(new StreamFinding { Code = StreamFindingCode.SlotsOverReference,
                         Args = new[] { s.Name, S(u.Slots), S(u.Devices), S(Percent(u.Ratio)), S(u.StreamingPorts), S(u.ThreadsPerPort) },
                         Critical = true });
             }
@@ -60,13 +60,13 @@ namespace PvsRamHealthCheck.Core.Farm {
                 // Reference load for the port, at the same per-thread rate that Percent divides
                 // by. With 8 threads it is about 13.9, so a port is reported from 15 devices and
                 // is critical from 28.
-                double core = s.ThreadsPerPort * 1.7361111111111112;
-                if (busiest.Value <= core + 1) continue;     // within one device of its reference load — noise
+                double referenceLoad = s.ThreadsPerPort * SlotUsage.ReferenceDevicesPerSlot;
+                if (busiest.Value <= referenceLoad + 1) continue;     // within one device of its reference load — noise
                 var u = SlotUsage.Of(s, 0);
-                out_.Add(new StreamFinding { Code = StreamFindingCode.PortDrift,
+                findings.Add(new StreamFinding { Code = StreamFindingCode.PortDrift,
                     Args = new[] { s.Name, S(busiest.Key), S(busiest.Value), S(s.ThreadsPerPort),
                         S(Percent((double)busiest.Value / s.ThreadsPerPort) - 100), S(Percent(u.Ratio)) },
-                    Critical = busiest.Value >= 2 * core });
+                    Critical = busiest.Value >= 2 * referenceLoad });
             }
 
             // Failover: lose a server → redistribute to the rest.
@@ -78,17 +78,17 @@ namespace PvsRamHealthCheck.Core.Farm {
                 // Assumes one server fails and its load spreads evenly over the rest. For example,
                 // 250 devices on 3 servers gives 125 each, which is 78 % of a smallest capacity of
                 // 160, below the tight mark.
-                int outVdisks = (int)Math.Ceiling(total / (double)(scope.Count - 1));
+                int devicesAfterFailover = (int)Math.Ceiling(total / (double)(scope.Count - 1));
                 // The smallest server sets the bar. It is never zero, because scope holds only
                 // servers with connections.
                 int capacity  = scope.Min(s => s.Connections);
-                double r = outVdisks / (double)capacity;
+                double r = devicesAfterFailover / (double)capacity;
                 if (r >= 1.0)
-                    out_.Add(new StreamFinding { Code = StreamFindingCode.FailoverOverload,
-                        Args = new[] { S(outVdisks), S(capacity) }, Critical = true });
+                    findings.Add(new StreamFinding { Code = StreamFindingCode.FailoverOverload,
+                        Args = new[] { S(devicesAfterFailover), S(capacity) }, Critical = true });
                 else if (r >= TightRatio)
-                    out_.Add(new StreamFinding { Code = StreamFindingCode.FailoverTight,
-                        Args = new[] { S(outVdisks), S((int)Math.Round(r * 100)), S(capacity) } });
+                    findings.Add(new StreamFinding { Code = StreamFindingCode.FailoverTight,
+                        Args = new[] { S(devicesAfterFailover), S((int)Math.Round(r * 100)), S(capacity) } });
             }
 
             // Imbalance — only meaningful on a uniformly-configured farm.
@@ -99,14 +99,14 @@ namespace PvsRamHealthCheck.Core.Farm {
                 // The 20-device floor keeps small counts from flagging, and a zero low count is
                 // caught before the division. 15 against 20 gives 1.33, which is over the ratio.
                 if (hi >= 20 && (lo == 0 || (double)hi / lo > ImbalanceRatio))
-                    out_.Add(new StreamFinding { Code = StreamFindingCode.Imbalance,
+                    findings.Add(new StreamFinding { Code = StreamFindingCode.Imbalance,
                         Args = new[] { S(lo), S(hi) } });
             }
 
             // Per-server consistency vs the site majority — only meaningful with a real majority present.
-            out_.AddRange(ConsistencyFindings(scope));
+            findings.AddRange(ConsistencyFindings(scope));
 
-            return out_;
+            return findings;
         }
 
         private static IEnumerable<StreamFinding> ConsistencyFindings(List<FarmServer> servers) {
@@ -114,17 +114,17 @@ namespace PvsRamHealthCheck.Core.Farm {
             // Key on the null-safe site name.
             var bySite = servers.GroupBy(s => s.Site ?? "", StringComparer.OrdinalIgnoreCase);
             foreach (var site in bySite) {
-                var ports = site.ToList();
+                var siteServers = site.ToList();
                 // A site needs at least three servers before a majority is sought.
-                if (ports.Count < MinServersForMajority) continue;
+                if (siteServers.Count < MinServersForMajority) continue;
 
                 // Ties go to the lowest first port, so the choice is deterministic. It only counts
                 // if more than half the site shares it, so 2 of 4 is not enough.
-                var portMajority = ports.GroupBy(s => Tuple.Create(s.FirstPort, s.LastPort))
+                var portMajority = siteServers.GroupBy(s => Tuple.Create(s.FirstPort, s.LastPort))
                     .OrderByDescending(g => g.Count()).ThenBy(g => g.Key.Item1).First();
-                if (portMajority.Count() * 2 > ports.Count) {
+                if (portMajority.Count() * 2 > siteServers.Count) {
                     int expected = PortCount(portMajority.Key.Item1, portMajority.Key.Item2);
-                    foreach (var s in ports.Where(s => s.FirstPort != portMajority.Key.Item1
+                    foreach (var s in siteServers.Where(s => s.FirstPort != portMajority.Key.Item1
                                                     || s.LastPort  != portMajority.Key.Item2)) {
                         int got = PortCount(s.FirstPort, s.LastPort);
                         findings.Add(new StreamFinding { Code = StreamFindingCode.PortRangeMismatch,
@@ -136,10 +136,10 @@ namespace PvsRamHealthCheck.Core.Farm {
 
                 // Same rule for threads per port: ties go to the lower count. A server below the
                 // majority is critical, one above it is not.
-                var threadMajority = ports.GroupBy(s => s.ThreadsPerPort)
+                var threadMajority = siteServers.GroupBy(s => s.ThreadsPerPort)
                     .OrderByDescending(g => g.Count()).ThenBy(g => g.Key).First();
-                if (threadMajority.Count() * 2 > ports.Count) {
-                    foreach (var s in ports.Where(s => s.ThreadsPerPort != threadMajority.Key))
+                if (threadMajority.Count() * 2 > siteServers.Count) {
+                    foreach (var s in siteServers.Where(s => s.ThreadsPerPort != threadMajority.Key))
                         findings.Add(new StreamFinding { Code = StreamFindingCode.ThreadsMismatch,
                             Args = new[] { s.Name, S(s.ThreadsPerPort), S(threadMajority.Key) },
                             Critical = s.ThreadsPerPort < threadMajority.Key });
@@ -182,7 +182,7 @@ namespace PvsRamHealthCheck.Core.Farm {
         private static string S(int v)       { return v.ToString(CultureInfo.InvariantCulture); }
         // Devices per slot, as a percentage of the reference rate.
         private static int Percent(double devicesPerSlot) {
-            return (int)Math.Round(devicesPerSlot / 1.7361111111111112 * 100);
+            return (int)Math.Round(devicesPerSlot / SlotUsage.ReferenceDevicesPerSlot * 100);
         }
     }
 
