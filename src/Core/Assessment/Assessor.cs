@@ -656,20 +656,17 @@ namespace PvsRamHealthCheck.Core.Assessment
             return Verdict.Yellow;
         }
 
-        /// <summary>
-        /// Callers in this class pass the mean read rate.
-        /// </summary>
-        public Verdict AssessStore(StoreKind kind, double medianReadBytesPerSec)
+        public Verdict AssessStore(StoreKind kind, double meanReadBytesPerSec)
         {
             double greenBelow = kind == StoreKind.Unc ? _t.SmbGreenBelowBytesPerSec : _t.LocalGreenBelowBytesPerSec;
             double redAbove = kind == StoreKind.Unc ? _t.SmbRedAboveBytesPerSec : _t.LocalRedAboveBytesPerSec;
 
             // The bounds are strict, so a rate equal to greenBelow or redAbove is Yellow.
-            if (medianReadBytesPerSec < greenBelow)
+            if (meanReadBytesPerSec < greenBelow)
             {
                 return Verdict.Green;
             }
-            if (medianReadBytesPerSec > redAbove)
+            if (meanReadBytesPerSec > redAbove)
             {
                 return Verdict.Red;
             }

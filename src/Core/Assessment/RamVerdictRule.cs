@@ -1,3 +1,4 @@
+using System.Linq;
 using PvsRamHealthCheck.Core.Model;
 
 namespace PvsRamHealthCheck.Core.Assessment
@@ -37,13 +38,13 @@ namespace PvsRamHealthCheck.Core.Assessment
         /// </summary>
         private static bool EvidenceOneSided(ServerResult r)
         {
-            var measured = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(r.Stores, s => s.State == StoreMeasureState.Measured));
+            var measured = r.Stores.Where(s => s.State == StoreMeasureState.Measured).ToList();
             // With no measured store there is no evidence, so a provisional green stays without a
             // statement.
             if (measured.Count == 0) return false;
             // A store without a quiet share fails. The bound is inclusive: 9 quiet samples out of
             // 10 pass.
-            return System.Linq.Enumerable.All(measured, s =>
+            return measured.All(s =>
                 s.QuietSampleShare.HasValue && s.QuietSampleShare.Value >= OneSidedQuietShare);
         }
 

@@ -15,7 +15,7 @@ namespace PvsRamHealthCheck.Core.Farm
         public const double ElevationFactor = 3.0;
         public const double MinimumBaselineShare = 0.02;
 
-        public System.Collections.Generic.List<ServerRetryDelta> Servers = new System.Collections.Generic.List<ServerRetryDelta>();
+        public List<ServerRetryDelta> Servers = new List<ServerRetryDelta>();
 
         public DateTimeOffset From;
         public DateTimeOffset To;
@@ -31,7 +31,7 @@ namespace PvsRamHealthCheck.Core.Farm
         public double FarmShare { get { return Devices <= 0 ? 0 : (double)WithRetries / Devices; } }
         public double FarmMean { get { return Devices <= 0 ? 0 : (double)Total / Devices; } }
 
-        private System.Collections.Generic.List<ServerRetryDelta> Comparable
+        private List<ServerRetryDelta> Comparable
         {
             get { return Servers.Where(s => s.Devices >= MinDevices).ToList(); }
         }
@@ -47,7 +47,7 @@ namespace PvsRamHealthCheck.Core.Farm
             return Math.Max(MinimumBaselineShare, Statistics.Median(others) ?? 0.0);
         }
 
-        public System.Collections.Generic.IEnumerable<ServerRetryDelta> Elevated
+        public IEnumerable<ServerRetryDelta> Elevated
         {
             // Example: others' median Share is 0.05, so a server is elevated at 0.15 or more. A
             // zero Share is never flagged.
@@ -62,20 +62,20 @@ namespace PvsRamHealthCheck.Core.Farm
             if (earlier == null || later == null) return d;
 
             // Device names match case-insensitively. If a name repeats, the last entry read wins.
-            var before = new System.Collections.Generic.Dictionary<string, System.Tuple<string, int, int>>(StringComparer.OrdinalIgnoreCase);
+            var before = new Dictionary<string, Tuple<string, int, int>>(StringComparer.OrdinalIgnoreCase);
             foreach (var s in earlier.Servers)
                 foreach (var dev in s.Devices)
                     if (!string.IsNullOrEmpty(dev.Name))
-                        before[dev.Name] = System.Tuple.Create(s.Name, dev.Port, dev.Retries);
+                        before[dev.Name] = Tuple.Create(s.Name, dev.Port, dev.Retries);
 
             foreach (var s in later.Servers)
             {
-                var deltas = new System.Collections.Generic.List<int>();
+                var deltas = new List<int>();
                 var row = new ServerRetryDelta { Server = s.Name };
                 foreach (var dev in s.Devices)
                 {
                     if (string.IsNullOrEmpty(dev.Name)) continue;
-                    System.Tuple<string, int, int> was;
+                    Tuple<string, int, int> was;
                     // The checks run in order: not in the earlier snapshot, then server or port
                     // changed, then a counter that went down. Only devices passing all three add
                     // to the deltas.
@@ -110,11 +110,11 @@ namespace PvsRamHealthCheck.Core.Farm
             return d;
         }
 
-        public static RetryDelta Widest(System.Collections.Generic.IEnumerable<System.Tuple<FarmInfo, DateTimeOffset>> collections)
+        public static RetryDelta Widest(IEnumerable<Tuple<FarmInfo, DateTimeOffset>> collections)
         {
             // Snapshots without any devices are dropped before the earliest and latest are picked.
             // Fewer than two left gives null.
-            var ordered = (collections ?? Enumerable.Empty<System.Tuple<FarmInfo, DateTimeOffset>>())
+            var ordered = (collections ?? Enumerable.Empty<Tuple<FarmInfo, DateTimeOffset>>())
                 .Where(c => c != null && c.Item1 != null && c.Item1.Servers.Any(s => s.Devices.Count > 0))
                 .OrderBy(c => c.Item2).ToList();
             if (ordered.Count < 2) return null;
@@ -144,7 +144,7 @@ namespace PvsRamHealthCheck.Core.Farm
             return Comparable && Median.HasValue && farmMedian > 0 && Median.Value >= farmMedian * factor;
         }
 
-        public static RetryStats Compute(System.Collections.Generic.IEnumerable<FarmDevice> devices)
+        public static RetryStats Compute(IEnumerable<FarmDevice> devices)
         {
             var list = (devices ?? Enumerable.Empty<FarmDevice>()).Where(d => d != null).ToList();
             var r = list.Select(d => (double)d.Retries).ToList();
@@ -160,9 +160,9 @@ namespace PvsRamHealthCheck.Core.Farm
             };
         }
 
-        public static System.Collections.Generic.Dictionary<string, RetryStats> ByServer(FarmInfo farm)
+        public static Dictionary<string, RetryStats> ByServer(FarmInfo farm)
         {
-            var d = new System.Collections.Generic.Dictionary<string, RetryStats>(StringComparer.OrdinalIgnoreCase);
+            var d = new Dictionary<string, RetryStats>(StringComparer.OrdinalIgnoreCase);
             if (farm == null) return d;
             foreach (var s in farm.Servers)
                 if (s.Devices.Count > 0) d[s.Name] = Compute(s.Devices);

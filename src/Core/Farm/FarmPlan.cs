@@ -134,7 +134,7 @@ namespace PvsRamHealthCheck.Core.Farm
             var large = rows.OrderByDescending(x => x.Ram).First();
             // For example, 64 GB against 16 GB is 4.0 and goes on, while 24 GB against 16 GB is
             // 1.5 and stops here.
-            if ((double)large.Ram / (double)small.Ram < RamSpreadTrigger) return null;
+            if ((double)large.Ram / small.Ram < RamSpreadTrigger) return null;
 
             // Averaged over every server sharing the smallest or largest size, so ties don't
             // depend on which one sorted first.

@@ -245,8 +245,8 @@ namespace PvsRamHealthCheck.Core.Report
 
                 // The first family to claim an original wins. A value that is both a path and a
                 // host takes the path alias, and host keys added above are never overwritten.
-                foreach (var families in new[] { Paths, Hosts, Disks, StoreNames, Devices, Sites })
-                    foreach (var p in families.Pairs)
+                foreach (var family in new[] { Paths, Hosts, Disks, StoreNames, Devices, Sites })
+                    foreach (var p in family.Pairs)
                         if (!_replacements.ContainsKey(p.Key)) _replacements[p.Key] = p.Value;
 
                 // The farm's own name can appear in a rendered reason, and would otherwise survive.

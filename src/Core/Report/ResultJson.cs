@@ -6,7 +6,6 @@ using PvsRamHealthCheck.Core.Assessment;
 using PvsRamHealthCheck.Core.Farm;
 using PvsRamHealthCheck.Core.Measurement;
 using PvsRamHealthCheck.Core.Model;
-using PvsRamHealthCheck.Core.Report;
 
 namespace PvsRamHealthCheck.Core.Report
 {
@@ -622,7 +621,7 @@ namespace PvsRamHealthCheck.Core.Report
             /// Farm configuration, or null when the file records no servers and no
             /// stores.
             /// </summary>
-            public PvsRamHealthCheck.Core.Farm.FarmInfo Farm;
+            public FarmInfo Farm;
             /// <summary>Version string of the engine that wrote the file.</summary>
             public string ToolVersion;
             /// <summary>Schema of the file, so a caller can see it is older.</summary>
