@@ -94,7 +94,6 @@ namespace PvsRamHealthCheck.App.Ui
         private Panel _header;
         private Label _headerStatus;
 
-        private string _seriesFolder = "";
         private readonly ListBox _list = new ListBox();
         private readonly Button _add = new Button(), _remove = new Button(), _farm = new Button();
         private readonly TextBox _duration = new TextBox { Text = "15" }, _interval = new TextBox { Text = "15" };
@@ -254,7 +253,7 @@ namespace PvsRamHealthCheck.App.Ui
                 _miOpen, new ToolStripSeparator(), _miSave, _miCopy,
                 new ToolStripSeparator(),
                 new ToolStripMenuItem(L.Get("Menu_Exit"), null, (_, _) => Close()),
-            }.ToArray());
+            });
 
             var measurement = new ToolStripMenuItem(L.Get("Menu_Measurement"));
             _miStart = new ToolStripMenuItem(L.Get("Rail_Start"), null, (_, _) => StartMeasurement())
@@ -264,7 +263,7 @@ namespace PvsRamHealthCheck.App.Ui
             measurement.DropDownItems.AddRange(new ToolStripItem[]
             {
                 _miStart, _miCancel, new ToolStripSeparator(), _miFarm,
-            }.ToArray());
+            });
 
             var help = new ToolStripMenuItem(L.Get("Menu_Help"));
             var language = new ToolStripMenuItem(L.Get("Menu_Language"));
@@ -833,13 +832,13 @@ namespace PvsRamHealthCheck.App.Ui
             _run = null;
             _loaded = null;
             // No run is shown after this, so save and copy are switched off.
-            _compareReset();
+            DisableSaveAndCopy();
             RenderPreview();
             _status.Text = L.Get("Status_Inventory", _inventory.Count);
             return true;
         }
 
-        private void _compareReset()
+        private void DisableSaveAndCopy()
         {
             _miSave.Enabled = _miCopy.Enabled = false;
             _saveJson.Enabled = _copyReport.Enabled = false;
@@ -979,7 +978,7 @@ namespace PvsRamHealthCheck.App.Ui
                 if (options.Duration < MeasurementOptions.MinimumVerdictDuration || options.Duration > MeasurementOptions.MaximumDuration)
                     return Refuse(L.Get("Err_WindowTooShort"), _duration);
                 if (options.Interval < MeasurementOptions.MinimumInterval || options.Interval > MeasurementOptions.MaximumInterval
-                    || options.SampleCount < 60)
+                    || options.SampleCount < MeasurementOptions.MinimumSampleCount)
                     return Refuse(L.Get("Err_IntervalInvalid"), _interval);
                 // Only regular windows are written to the settings, so a lab preset is never
                 // remembered as the user's window.
@@ -1148,7 +1147,7 @@ namespace PvsRamHealthCheck.App.Ui
         {
             foreach (var row in DemoData.Rows()) _servers.Add(new ServerEntry { Name = row.Server });
             RefreshList();
-            int planned = 60;
+            int planned = MeasurementOptions.StandardSampleCount;
             _meta.Text = L.Get("Main_MetaDone", DateTime.Now.ToString("g", System.Globalization.CultureInfo.CurrentCulture), planned);
             _table.SetRows(DemoData.Rows());
             _notes.SetNotes(DemoData.Notes());
@@ -1237,7 +1236,7 @@ namespace PvsRamHealthCheck.App.Ui
                 // place of any recommendation.
                 if (r.RamVerdict == RamVerdict.Quiet)
                 {
-                    notes.Add(new NoteView { Label = label, Text = L.Get("Ram_QuietWhyFree", 3, (int)RunComparison.MinimumSpan.TotalDays) });
+                    notes.Add(new NoteView { Label = label, Text = L.Get("Ram_QuietWhyFree", RunComparison.MinimumRuns, (int)RunComparison.MinimumSpan.TotalDays) });
                 }
                 else if (r.Recommendation != Recommendation.None)
                 {
@@ -1294,7 +1293,7 @@ namespace PvsRamHealthCheck.App.Ui
 
         private bool LoadFile(string path, bool anonymize, bool show)
         {
-            Core.Report.ResultJson.LoadedRun loaded;
+            ResultJson.LoadedRun loaded;
             try { loaded = ResultJson.Deserialize(System.IO.File.ReadAllText(path)); }
             catch (Exception ex) when (ex is FormatException || ex is System.IO.IOException
                                        || ex is UnauthorizedAccessException || ex is ArgumentException
@@ -1349,7 +1348,7 @@ namespace PvsRamHealthCheck.App.Ui
             })
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                System.IO.File.WriteAllText(dlg.FileName, Core.Report.ResultJson.Serialize(_run, _version, _farmInfo));
+                System.IO.File.WriteAllText(dlg.FileName, ResultJson.Serialize(_run, _version, _farmInfo));
                 _status.Text = L.Get("Msg_Saved", System.IO.Path.GetFileName(dlg.FileName));
             }
         }

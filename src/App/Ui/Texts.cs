@@ -56,7 +56,7 @@ namespace PvsRamHealthCheck.App.Ui
                 case Core.Report.ResultJson.ReadFailure.NotAMeasurement:
                     return L.Get("Err_OpenNotAMeasurement");
                 case Core.Report.ResultJson.ReadFailure.SchemaTooOld:
-                    return L.Get("Err_OpenSchemaTooOld", read.FoundSchema, 2);
+                    return L.Get("Err_OpenSchemaTooOld", read.FoundSchema, Core.Report.ResultJson.MinimumReadableSchema);
                 default:
                     return ex.Message;
             }
@@ -248,7 +248,7 @@ namespace PvsRamHealthCheck.App.Ui
                 case SurplusOutcome.PeriodTooShort:
                     list.Add(System.Tuple.Create(Note(new Note(NoteCode.SurplusPeriodTooShort,
                         c.Runs.ToString(CultureInfo.CurrentCulture), c.Span.TotalDays.ToString("0.#", CultureInfo.CurrentCulture),
-                        3.ToString(CultureInfo.CurrentCulture),
+                        RunComparison.MinimumRuns.ToString(CultureInfo.CurrentCulture),
                         RunComparison.MinimumSpan.TotalDays.ToString("0", CultureInfo.CurrentCulture))), false));
                     break;
                 case SurplusOutcome.SingleOutlier:
