@@ -54,7 +54,7 @@ namespace PvsRamHealthCheck.App.Ui
         {
             // With no width there is nothing to wrap into.
             if (Width <= 0) return;
-            int needed = Layout(null, false);
+            int needed = LayoutText(null, false);
             // Setting Height raises OnResize and comes back here. The equality check ends that
             // loop, since the width is unchanged.
             if (needed > 0 && Height != needed) Height = needed;
@@ -107,10 +107,10 @@ namespace PvsRamHealthCheck.App.Ui
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            Layout(e.Graphics, draw: true);
+            LayoutText(e.Graphics, draw: true);
         }
 
-        private int Layout(Graphics graphics, bool draw)
+        private int LayoutText(Graphics graphics, bool draw)
         {
             // Measuring outside a paint needs its own Graphics, which is disposed only when
             // created here.

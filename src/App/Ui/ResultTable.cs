@@ -5,6 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
+using PvsRamHealthCheck.App.Localization;
 using PvsRamHealthCheck.Core.Model;
 
 namespace PvsRamHealthCheck.App.Ui
@@ -71,18 +72,18 @@ namespace PvsRamHealthCheck.App.Ui
             {
                 // The cache is rebuilt when the report language changes.
                 if (_headers == null
-                    || _headerLanguage != PvsRamHealthCheck.App.Localization.L.Language)
+                    || _headerLanguage != L.Language)
                 {
-                    _headerLanguage = PvsRamHealthCheck.App.Localization.L.Language;
+                    _headerLanguage = L.Language;
                     _headers = new[]
                     {
-                        PvsRamHealthCheck.App.Localization.L.Get("Col_Server"),
-                        PvsRamHealthCheck.App.Localization.L.Get("Col_Memory"),
-                        PvsRamHealthCheck.App.Localization.L.Get("Col_StoreReads"),
-                        PvsRamHealthCheck.App.Localization.L.Get("Col_Network"),
-                        PvsRamHealthCheck.App.Localization.L.Get("Col_Window"),
-                        PvsRamHealthCheck.App.Localization.L.Get("Col_Citrix"),
-                        PvsRamHealthCheck.App.Localization.L.Get("Ram_Column")
+                        L.Get("Col_Server"),
+                        L.Get("Col_Memory"),
+                        L.Get("Col_StoreReads"),
+                        L.Get("Col_Network"),
+                        L.Get("Col_Window"),
+                        L.Get("Col_Citrix"),
+                        L.Get("Ram_Column")
                     };
                     for (int i = 0; i < _headers.Length; i++)
                         _headers[i] = _headers[i].ToUpperInvariant();
@@ -130,7 +131,7 @@ namespace PvsRamHealthCheck.App.Ui
 
             if (_rows.Count == 0)
             {
-                DrawText(g, PvsRamHealthCheck.App.Localization.L.Get("Table_Empty"),
+                DrawText(g, L.Get("Table_Empty"),
                          Theme.Ui, Theme.Ink3,
                          new Rectangle(15, HeaderHeight, Width - 24, RowHeight), false, true);
                 return;
@@ -165,7 +166,7 @@ namespace PvsRamHealthCheck.App.Ui
                 using (var pen = new Pen(Theme.Line))
                     g.DrawRectangle(pen, x, y, 11, 11);
                 x += 15;
-                string text = PvsRamHealthCheck.App.Localization.L.Get(entry.Key);
+                string text = L.Get(entry.Key);
                 int w = TextRenderer.MeasureText(g, text, Theme.UiSmall).Width;
                 TextRenderer.DrawText(g, text, Theme.UiSmall, new Point(x, y - 1), Theme.Ink2,
                                       TextFormatFlags.NoPadding);
@@ -239,7 +240,7 @@ namespace PvsRamHealthCheck.App.Ui
                 var v2 = new Rectangle(vCell.X, y + 35, vCell.Width, 16);
                 DrawText(g, r.VerdictText.ToUpperInvariant(), Theme.UiLabel,
                          Theme.RamColor(r.RamState, r.Verdict), v1, true, true);
-                DrawText(g, PvsRamHealthCheck.App.Localization.L.Get("Verdict_Provisional"),
+                DrawText(g, L.Get("Verdict_Provisional"),
                          Theme.UiSmall, Theme.Ink3, v2, true, true);
             }
             else
@@ -274,7 +275,7 @@ namespace PvsRamHealthCheck.App.Ui
             var totalRect = new Rectangle(cell.X, cell.Y + 8, cell.Width, 15);
             DrawText(g, Texts.Gb(s.Total), Theme.MonoSmall, Theme.Ink3, totalRect, false, true);
             // Under 1 % free on a red row is shown in the bad colour.
-            DrawText(g, PvsRamHealthCheck.App.Localization.L.Get("Mem_FreeValue", Texts.GbFine(s.Free)), Theme.Mono,
+            DrawText(g, L.Get("Mem_FreeValue", Texts.GbFine(s.Free)), Theme.Mono,
                      s.Free < s.Total / 100 && r.Verdict == Verdict.Red ? Theme.Bad : Theme.Ink,
                      totalRect, true, true);
 
@@ -283,8 +284,8 @@ namespace PvsRamHealthCheck.App.Ui
 
             // When the resident cache is unknown, only the standby figure is summed.
             DrawText(g, s.ResidentCacheKnown
-                ? PvsRamHealthCheck.App.Localization.L.Get("Mem_CacheSum", Texts.GbFine(s.CacheTotal))
-                : PvsRamHealthCheck.App.Localization.L.Get("Mem_CacheSumStandbyOnly", Texts.GbFine(s.CacheStandby)),
+                ? L.Get("Mem_CacheSum", Texts.GbFine(s.CacheTotal))
+                : L.Get("Mem_CacheSumStandbyOnly", Texts.GbFine(s.CacheStandby)),
                      Theme.UiSmall, Theme.Ink3,
                      new Rectangle(cell.X, cell.Y + 44, cell.Width, 14), false, true);
         }
@@ -320,7 +321,7 @@ namespace PvsRamHealthCheck.App.Ui
 
         public static string MemoryTip(MemorySplit s)
         {
-            return PvsRamHealthCheck.App.Localization.L.Get(s.ResidentCacheKnown
+            return L.Get(s.ResidentCacheKnown
                 ? "Mem_Tip"
                 : "Mem_TipNoResident",
                        Texts.GbFine(s.Total), Texts.GbFine(s.OsAndProcesses),
@@ -344,9 +345,9 @@ namespace PvsRamHealthCheck.App.Ui
                 // Next to no reads: say so instead of drawing bars of noise.
                 var label = new Rectangle(cell.X, cell.Y + 14, cell.Width, 18);
                 var count = new Rectangle(cell.X, cell.Y + 33, cell.Width, 16);
-                DrawText(g, PvsRamHealthCheck.App.Localization.L.Get("Strip_NoReads"), Theme.Ui,
+                DrawText(g, L.Get("Strip_NoReads"), Theme.Ui,
                          Theme.Ink2, label, true, true);
-                DrawText(g, PvsRamHealthCheck.App.Localization.L.Get("Strip_Samples", r.Series.Count),
+                DrawText(g, L.Get("Strip_Samples", r.Series.Count),
                          Theme.UiSmall, Theme.Ink3, count, true, true);
                 return;
             }
@@ -388,15 +389,15 @@ namespace PvsRamHealthCheck.App.Ui
                     g.DrawLine(pen, x0, meanY, x0 + geo.Width, meanY);
             }
 
-            CultureInfo inv = CultureInfo.CurrentCulture;
+            CultureInfo culture = CultureInfo.CurrentCulture;
             var peakRect = new Rectangle(cell.X, baseY - StripH - 2,
                                          x0 - cell.X - 6, 14);
-            DrawText(g, PvsRamHealthCheck.App.Localization.L.Get("Strip_Peak", peak.ToString("0.0", inv)), Theme.UiSmall, Theme.Ink3, peakRect,
+            DrawText(g, L.Get("Strip_Peak", peak.ToString("0.0", culture)), Theme.UiSmall, Theme.Ink3, peakRect,
                      true, false);
             var meanRect = new Rectangle(cell.X, baseY - 14,
                                          x0 - cell.X - 6, 14);
             if (r.Mean.HasValue)
-                DrawText(g, PvsRamHealthCheck.App.Localization.L.Get("Strip_Mean", r.Mean.Value.ToString("0.0", inv)), Theme.UiSmall,
+                DrawText(g, L.Get("Strip_Mean", r.Mean.Value.ToString("0.0", culture)), Theme.UiSmall,
                          line, meanRect, true, false);
         }
 
@@ -463,7 +464,7 @@ namespace PvsRamHealthCheck.App.Ui
             if (useToday)
             {
                 bool todayExceeds = r.TotalBytes > 0 && r.TotalBytes < r.CitrixTodayBytes;
-                string todayText = PvsRamHealthCheck.App.Localization.L.Get("Cell_CitrixToday",
+                string todayText = L.Get("Cell_CitrixToday",
                                         Texts.Gb(r.CitrixTodayBytes));
                 DrawText(g, todayText, Theme.UiSmall,
                          todayExceeds ? Theme.Bad : Theme.Ink3,
@@ -527,7 +528,7 @@ namespace PvsRamHealthCheck.App.Ui
             bool onStrip = HitStrip(e.X, e.Y, out row, out i);
             // A sample tooltip takes precedence over the memory tooltip.
             if (onStrip && i >= 0)
-                tip = PvsRamHealthCheck.App.Localization.L.Get("Strip_Tip",
+                tip = L.Get("Strip_Tip",
                           i + 1, row.Series[i].ToString("0.00", CultureInfo.CurrentCulture));
             else if (HitMemory(e.X, e.Y, out MemorySplit split))
                 tip = MemoryTip(split);
